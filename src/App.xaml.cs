@@ -96,7 +96,7 @@ namespace NewsReader
         {
             // Saving is skipped while no pivots are loaded, so an early deactivation cannot
             // overwrite the stored pivot list with an empty one. Settings are saved only in this
-            // same case, and nothing is saved on Closing.
+            // same case; Closing saves the same way.
             if (MainPivots != null && MainPivots.Count > 0)
             {
                 StateManager.SaveNewsPivots();
@@ -108,7 +108,11 @@ namespace NewsReader
         // This code will not execute when the application is deactivated
         private void Application_Closing(object sender, ClosingEventArgs e)
         {
-    
+            if (MainPivots != null && MainPivots.Count > 0)
+            {
+                StateManager.SaveNewsPivots();
+                Settings.Instance.Save();
+            }
         }
 
         // Code to execute if a navigation fails

@@ -88,8 +88,8 @@ namespace NewsReader
             if (e.KeyCode == Keys.F3)
             {
                 e.SuppressKeyPress = true;
-                // Plain F3 sets upward search, Shift+F3 downward.
-                findUp = e.Shift ? false : true;
+                // Plain F3 searches downward, Shift+F3 upward.
+                findUp = e.Shift;
                 findNext();
             }
         }
@@ -137,6 +137,9 @@ namespace NewsReader
             // インデックスを移動
             if (findUp)
             {
+                // With no match shown yet, upward search starts from the last match.
+                if (currentMatchIndex < 0)
+                    currentMatchIndex = matchPositions.Count;
                 currentMatchIndex--;
 
                 // Index is clamped at either end and nothing is reselected; stepping never wraps
@@ -179,14 +182,15 @@ namespace NewsReader
 
             AddKeywordHistory(keyword);
 
+            int originalStart = this.scrapingForm.richTextBox1.SelectionStart;
+            int originalLength = this.scrapingForm.richTextBox1.SelectionLength;
+
             this.scrapingForm.richTextBox1.SelectionLength = 0; // 選択文字のハイライトを解除する。
 
             highlightRanges.Clear();
 
             // 初期化
             int start = 0;
-            int originalStart = this.scrapingForm.richTextBox1.SelectionStart;
-            int originalLength = this.scrapingForm.richTextBox1.SelectionLength;
 
             // 一旦0選択
             this.scrapingForm.richTextBox1.Select(0, 0);

@@ -112,7 +112,7 @@ namespace NewsReader
 
         private void VisitPage(string link)
         {
-            NavigationService.Navigate(new Uri("/WebBrowserPage.xaml?l=" + link, UriKind.Relative));
+            NavigationService.Navigate(new Uri("/WebBrowserPage.xaml?l=" + Uri.EscapeDataString(link), UriKind.Relative));
         }
 
 

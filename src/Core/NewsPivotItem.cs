@@ -68,7 +68,7 @@ namespace NewsReader.Core
                 string link = ((ItemViewModel)e.AddedItems[0]).Permalink;
                 if (Settings.Instance.MobileSites)
                 {
-                    link = "http://www.instapaper.com/text?u=" + link;
+                    link = "http://www.instapaper.com/text?u=" + Uri.EscapeDataString(link);
                 }
                 App.IAction(link);
                 listBox.SelectedItem = null;

@@ -35,6 +35,10 @@ namespace NewsReader.DAL
                 if (isFetchingData)
                 {
                     webClient.CancelAsync();
+                    // The cancelled client stays busy until its callback, so the new request gets
+                    // a client of its own.
+                    webClient = new WebClient();
+                    webClient.OpenReadCompleted += new OpenReadCompletedEventHandler(webClient_OpenReadCompleted);
                 }
                 isFetchingData = true;
             }
@@ -48,14 +52,31 @@ namespace NewsReader.DAL
 
             lock (_lock)
             {
+                // A request replaced by a newer one in FetchNews reports nothing.
+                if (sender != webClient)
+                {
+                    return;
+                }
                 isFetchingData = false;
             }
 
 
             if (!e.Cancelled && e.Error == null)
             {
-                XDocument xdoc = XDocument.Load(e.Result);
-                BuildNewsList(xdoc); //modifies datasource
+                try
+                {
+                    using (e.Result)
+                    {
+                        XDocument xdoc = XDocument.Load(e.Result);
+                        BuildNewsList(xdoc); //modifies datasource
+                    }
+                }
+                catch (Exception)
+                {
+                    // Malformed XML, or an item without a title, link, description or date.
+                    OnComplete(false);
+                    return;
+                }
                 StateManager.SaveNewsFeed(DataSource, id);
 
                 OnComplete(true);
