@@ -23,12 +23,12 @@ namespace NewsReader
         // Pivots
         public static ObservableCollection<NewsPivotItem> MainPivots { get { return mainPivots; } }
         // Data for item template
-        public static DataTemplate Itemplate;
+        public static DataTemplate ItemTemplate;
         /// <summary>
         /// Set from outside this file; this class never invokes it, so it stays null until
         /// assigned.
         /// </summary>
-        public static Action<string> IAction;
+        public static Action<string> VisitPageAction;
         // Indicator for trial app
         public static bool IsTrial;
         /// <summary>

@@ -23,8 +23,8 @@ namespace NewsReader
             PivotContainer.LoadedPivotItem += new EventHandler<PivotItemEventArgs>(PivotContainer_LoadedPivotItem);
 
             //these 2 values are reused throughout the app --> so just init at startup
-            App.Itemplate = Resources["MyItemtemplate"] as DataTemplate;
-            App.IAction = VisitPage;
+            App.ItemTemplate = Resources["MyItemtemplate"] as DataTemplate;
+            App.VisitPageAction = VisitPage;
 
             if (App.IsTrial)
             {
@@ -55,7 +55,7 @@ namespace NewsReader
                 Settings.Instance.LastPivotSelected = PivotContainer.SelectedIndex;
 
                 NewsPivotItem np = (NewsPivotItem)e.Item;
-                np.listBox.ItemTemplate = App.Itemplate; // our one global item template
+                np.listBox.ItemTemplate = App.ItemTemplate; // our one global item template
 
                 np.LoadSavedData();
             }
@@ -70,11 +70,11 @@ namespace NewsReader
         private void MainPage_Loaded(object sender, RoutedEventArgs e)
         {
             //because the pivot items are created at startup and referred to by string, 
-            //there is no other way to update the IAction of the NewsFeeds to point to THIS instance again
+            //there is no other way to update the VisitPageAction of the NewsFeeds to point to THIS instance again
             //if you navigate away from the main page and come back to it, but the app was not closed
 
-            App.IAction = VisitPage;
-            App.Itemplate = Resources["MyItemtemplate"] as DataTemplate;
+            App.VisitPageAction = VisitPage;
+            App.ItemTemplate = Resources["MyItemtemplate"] as DataTemplate;
 
             if (PivotContainer.Items.Count < 1)
             {
@@ -89,7 +89,7 @@ namespace NewsReader
             if (targetIndex == 0)
             {
                 NewsPivotItem np = ((NewsPivotItem)PivotContainer.Items[PivotContainer.SelectedIndex]);
-                np.listBox.ItemTemplate = App.Itemplate; // our one global item template
+                np.listBox.ItemTemplate = App.ItemTemplate; // our one global item template
 
                 np.LoadSavedData();
             }

@@ -55,7 +55,7 @@ namespace NewsReader.Core
             listBox.ItemsSource = fetcher.DataSource;
             listBox.SelectionMode = SelectionMode.Single;
             listBox.SelectionChanged += new SelectionChangedEventHandler(listBox_SelectionChanged);
-            listBox.ItemTemplate = App.Itemplate; // our one global item template
+            listBox.ItemTemplate = App.ItemTemplate; // our one global item template
             grid.Children.Add(listBox);
 
             Content = grid;
@@ -70,7 +70,7 @@ namespace NewsReader.Core
                 {
                     link = "http://www.instapaper.com/text?u=" + Uri.EscapeDataString(link);
                 }
-                App.IAction(link);
+                App.VisitPageAction(link);
                 listBox.SelectedItem = null;
             }
         }
