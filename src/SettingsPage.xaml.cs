@@ -23,7 +23,7 @@ namespace NewsReader
             FeedList.SelectionChanged += new SelectionChangedEventHandler(FeedList_SelectionChanged);
         }
         
-        void MobileSites_Unchecked(object sender, RoutedEventArgs e)
+        void MobileSites_CheckedChanged(object sender, RoutedEventArgs e)
         {
             Settings.Instance.MobileSites = MobileSites.IsChecked.Value;
         }
@@ -48,8 +48,8 @@ namespace NewsReader
             FeedList.ItemsSource = null;  //trick - no DataBind or INotifyPropertyChanged available or implemented here
             FeedList.ItemsSource = datasource;
 
-            MobileSites.Unchecked += new EventHandler<RoutedEventArgs>(MobileSites_Unchecked);
-            MobileSites.Checked += new EventHandler<RoutedEventArgs>(MobileSites_Unchecked);
+            MobileSites.Unchecked += new EventHandler<RoutedEventArgs>(MobileSites_CheckedChanged);
+            MobileSites.Checked += new EventHandler<RoutedEventArgs>(MobileSites_CheckedChanged);
         }
 
         private void InitDataSource()

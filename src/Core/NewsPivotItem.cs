@@ -94,8 +94,7 @@ namespace NewsReader.Core
         {
             if (hasLoadedSavedData)
             {
-                TimeSpan bw = DateTime.Now - lastRefresh;
-                if (bw.TotalMinutes >= 5)
+                if ((DateTime.Now - lastRefresh).TotalMinutes >= 5)
                 {
                     RefreshNews();
                 }

@@ -104,7 +104,7 @@ namespace NewsReader.DAL
                 DataSource.Clear();
             }
 
-            List<ItemViewModel> size = new List<ItemViewModel>();
+            List<ItemViewModel> newsItems = new List<ItemViewModel>();
 
             foreach (XElement xmlEntry in items)
             {
@@ -166,12 +166,12 @@ namespace NewsReader.DAL
                     }
                     //for menu
                     ivm.Tag = ivm.Title + ":::" + ivm.Permalink + ":::" + ivm.Description;
-                    size.Add(ivm);
+                    newsItems.Add(ivm);
                 }
             }
 
             //sort from old -> new then reverse, so newest are first in view
-            IEnumerable<ItemViewModel> sortedItems = size.OrderBy((i) => { return i.Pubdate; }).Reverse();
+            IEnumerable<ItemViewModel> sortedItems = newsItems.OrderBy((i) => { return i.Pubdate; }).Reverse();
             foreach (ItemViewModel item in sortedItems)
             {
                 DataSource.Add(item);
