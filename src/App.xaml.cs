@@ -94,20 +94,22 @@ namespace NewsReader
         // This code will not execute when the application is closing
         private void Application_Deactivated(object sender, DeactivatedEventArgs e)
         {
-            // Saving is skipped while no pivots are loaded, so an early deactivation cannot
-            // overwrite the stored pivot list with an empty one. Settings are saved only in this
-            // same case; Closing saves the same way.
-            if (MainPivots != null && MainPivots.Count > 0)
-            {
-                StateManager.SaveNewsPivots();
-                Settings.Instance.Save();
-            }
+            SaveState();
         }
 
         // Code to execute when the application is closing (eg, user hit Back)
         // This code will not execute when the application is deactivated
         private void Application_Closing(object sender, ClosingEventArgs e)
         {
+            SaveState();
+        }
+
+        // Saves the pivots and settings on both Deactivated and Closing
+        private void SaveState()
+        {
+            // Saving is skipped while no pivots are loaded, so an early deactivation cannot
+            // overwrite the stored pivot list with an empty one. Settings are saved only in this
+            // same case.
             if (MainPivots != null && MainPivots.Count > 0)
             {
                 StateManager.SaveNewsPivots();
